@@ -57,6 +57,8 @@ namespace Bradenix.Services
             Logger.Debug($"Limiting alert id set to: '{_limitingAlertModel?.Id}; Time constraint UTC: {StartTimeUtc:U}");
 
             _running = true;
+            // A sign-in may start polling twice; the earlier timer is dropped so one timer polls.
+            _pollingTimer?.Dispose();
             // First load after 2 s, then every 60 s. Callbacks run on thread pool threads, so
             // event handlers are not called on the UI thread.
             _pollingTimer = new Timer(LoadAlerts, new object(), FirstPollDelayMillis, PollIntervalMillis);

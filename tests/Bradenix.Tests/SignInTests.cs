@@ -1,0 +1,133 @@
+using System.Net;
+using System.Threading.Tasks;
+using Xunit;
+using Bradenix.DataTypes;
+using Bradenix.Models;
+using Bradenix.Properties;
+using Bradenix.Services;
+using Bradenix.Util;
+using Bradenix.ViewModels;
+
+namespace Bradenix.Tests
+{
+    [Collection("Backend")]
+    public class SignInTests
+    {
+        private readonly BackendFixture _backend;
+
+        public SignInTests(BackendFixture backend)
+        {
+            _backend = backend;
+        }
+
+        [Fact]
+        public async Task PasswordSignInReachesTheStandInThroughTheLocalEndpoint()
+        {
+            var loginModel = new LoginModel { FullUserName = "local/alice" };
+            var configuration = new ConfigurationService("Bradenix", "1.0", _backend.Endpoints);
+            configuration.SetConfigurationBasedOnUser(loginModel);
+            Assert.Equal(BackendFixture.Address, configuration.BackendUrl);
+            Assert.Equal("alice", loginModel.UserName);
+
+            var restService = new RestService(configuration);
+            var result = await restService.LoginAsync(loginModel.UserName, "alice-pass".ToSecureString());
+
+            Assert.Equal(LoginResult.Success, result.LoginResult);
+            Assert.Equal(HttpStatusCode.OK, _backend.UserStatus(restService.ActiveSessionKey));
+            var wrongPassword = await new RestService(configuration).LoginAsync("alice", "wrong".ToSecureString());
+            Assert.Equal(LoginResult.Unauthorized, wrongPassword.LoginResult);
+        }
+
+        [Fact]
+        public async Task TwoFactorSignInNeedsTheIssuedCode()
+        {
+            var restService = new RestService(_backend.Configuration);
+            var password = "carol-pass".ToSecureString();
+
+            Assert.Equal(LoginResult.TwoFactorRequired, (await restService.LoginAsync("carol", password)).LoginResult);
+            Assert.Equal(LoginResult.BadVerificationCode, (await restService.LoginAsync("carol", password, "wrong")).LoginResult);
+            var result = await restService.LoginAsync("carol", password, _backend.IssuedCode("carol"));
+
+            Assert.Equal(LoginResult.Success, result.LoginResult);
+            Assert.Equal(HttpStatusCode.OK, _backend.UserStatus(restService.ActiveSessionKey));
+        }
+
+        [Fact]
+        public async Task UnknownErrorCodesMapToUnauthorizedOrToFailedVerificationWhileACodeIsPending()
+        {
+            var restService = new RestService(_backend.Configuration);
+
+            Assert.Equal(LoginResult.Unauthorized, (await restService.LoginAsync("carol", "wrong".ToSecureString())).LoginResult);
+            Assert.Equal(LoginResult.TwoFactorRequired, (await restService.LoginAsync("carol", "carol-pass".ToSecureString())).LoginResult);
+            var result = await restService.LoginAsync("carol", "wrong".ToSecureString(), _backend.IssuedCode("carol"));
+
+            Assert.Equal(LoginResult.AdditionalVerificationFailed, result.LoginResult);
+        }
+
+        [Fact]
+        public async Task TokenSignInAndReconnectWithTheToken()
+        {
+            var restService = new RestService(_backend.Configuration);
+            Assert.Equal(LoginResult.Success, (await restService.LoginAsync("erin-directory-token")).LoginResult);
+            var firstSessionKey = restService.ActiveSessionKey;
+            _backend.CloseSession(firstSessionKey);
+
+            // A token session has no password to renew it with; the token signs in again.
+            Assert.Equal(LoginResult.Unauthorized, (await restService.Reconnect()).LoginResult);
+            var result = await restService.Reconnect("erin-directory-token");
+
+            Assert.Equal(LoginResult.Success, result.LoginResult);
+            Assert.NotEqual(firstSessionKey, restService.ActiveSessionKey);
+            Assert.Equal(HttpStatusCode.OK, _backend.UserStatus(restService.ActiveSessionKey));
+        }
+
+        [Fact]
+        public async Task ForcedPasswordChangeGivesASessionAfterTheServerAcceptsTheNewPassword()
+        {
+            var restService = new RestService(_backend.Configuration);
+            var result = await restService.LoginAsync("dave", "dave-pass".ToSecureString());
+            Assert.Equal(LoginResult.PasswordChangeRequired, result.LoginResult);
+            var viewModel = new PasswordChangeViewModel(new PasswordService(restService), new PasswordChangeModel
+            {
+                PasswordChangeSessionKey = result.Response.PasswordChangeSessionKey,
+                MinPasswordLength = result.Response.MinPasswordLength,
+                MinNonAlphabeticalChars = result.Response.MinNonAlphabeticalChars
+            });
+            PasswordChangeModel completed = null;
+            viewModel.PasswordChangeCompleted += (sender, model) => completed = model;
+
+            Submit(viewModel, "dave-pass");
+            Assert.Equal(Resources.PasswordChange_UnchangedPassword, viewModel.ErrorMessage);
+            Submit(viewModel, "short-1");
+            Assert.Equal(Resources.PasswordChange_TooWeakPassword, viewModel.ErrorMessage);
+            Assert.True(viewModel.IsRequirementsHighlighted);
+            Submit(viewModel, "new-dave-1");
+
+            Assert.NotNull(completed);
+            Assert.Null(viewModel.ErrorMessage);
+            Assert.Equal(HttpStatusCode.OK, _backend.UserStatus(completed.SessionKey));
+        }
+
+        [Fact]
+        public async Task SignOutEndsTheSessionOnTheServer()
+        {
+            var restService = await _backend.SignIn("alice", "alice-pass");
+            var sessionKey = restService.ActiveSessionKey;
+
+            restService.Logout();
+
+            Assert.True(BackendFixture.WaitUntil(() => _backend.UserStatus(sessionKey) == HttpStatusCode.Unauthorized));
+        }
+
+        /// <summary>
+        /// Submits the password twice as typed and waits until the form is open again.
+        /// </summary>
+        internal static void Submit(PasswordChangeViewModel viewModel, string password)
+        {
+            viewModel.NewPassword = password;
+            viewModel.NewPasswordAgain = password;
+            viewModel.LoginCommand.Execute(null);
+            Assert.True(BackendFixture.WaitUntil(() => viewModel.CanPerformPasswordChange));
+        }
+    }
+}
