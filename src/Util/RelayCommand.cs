@@ -11,7 +11,14 @@ namespace Bradenix.Util
     {
         private readonly Action<T> _execute;
 
-        public event EventHandler CanExecuteChanged;
+        /// <summary>
+        /// Never raised: the command can always execute.
+        /// </summary>
+        public event EventHandler CanExecuteChanged
+        {
+            add { }
+            remove { }
+        }
 
         public RelayCommand(Action<T> execute)
         {
