@@ -106,6 +106,18 @@ namespace Bradenix.Tests
             Assert.NotNull(completed);
             Assert.Null(viewModel.ErrorMessage);
             Assert.Equal(HttpStatusCode.OK, _backend.UserStatus(completed.SessionKey));
+
+            // The sign-in screen takes over the new session, as MainViewModel hands it on.
+            var connection = new ConnectionService(restService, null);
+            var login = new LoginViewModel(restService, connection, null);
+            LoginModel loggedIn = null;
+            ConnectionChangeResult connected = null;
+            login.LoggedIn += (sender, model) => loggedIn = model;
+            connection.ConnectionStatusChanged += (sender, change) => connected = change;
+            login.FinalizePasswordChange(completed.NewPassword.ToSecureString(), completed.SessionKey);
+            Assert.Equal(completed.SessionKey, loggedIn.SessionKey);
+            Assert.Equal(ConnectionStatus.Connected, connected.Status);
+            Assert.Equal(AuthenticationProviderType.Password, connection.AuthenticationProviderType);
         }
 
         [Fact]
