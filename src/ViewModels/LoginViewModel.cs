@@ -1,5 +1,6 @@
 using System;
 using System.Security;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using NLog;
@@ -35,6 +36,8 @@ namespace Bradenix.ViewModels
         /// The sign-in that asked for a password change, finished by FinalizePasswordChange.
         /// </summary>
         private LoginModel _passwordChangeLogin;
+        private bool _isLoginUnderWay;
+        private bool _isSignedIn;
 
         /// <summary>
         /// Raised on a successful sign-in, with the session key.
@@ -47,13 +50,13 @@ namespace Bradenix.ViewModels
         public string FullUserName
         {
             get { return _fullUserName; }
-            set { SetValue(ref _fullUserName, value); }
+            set { DropSessionKeyOnChange(SetValue(ref _fullUserName, value)); }
         }
 
         public SecureString Password
         {
             get { return _password; }
-            set { SetValue(ref _password, value); }
+            set { DropSessionKeyOnChange(SetValue(ref _password, value)); }
         }
 
         public bool RememberMe
@@ -95,15 +98,16 @@ namespace Bradenix.ViewModels
         public string ExternalUserName { get; set; }
 
         /// <summary>
-        /// A saved session key is tried before the user name and password.
+        /// A saved session key is tried before the user name and password it was saved with;
+        /// another name or password drops it.
         /// </summary>
         public string SessionKey { get; set; }
 
         public bool IsAzureADAuthEnabled => _azureADAuthenticationService.IsAzureADAuthEnabled();
 
-        public ICommand LoginCommand => new RelayCommand<object>(x => Login());
+        public ICommand LoginCommand => new RelayCommand<object>(x => SignInOnce(Login));
 
-        public ICommand ADLoginCommand => new RelayCommand<object>(x => ADLogin());
+        public ICommand ADLoginCommand => new RelayCommand<object>(x => SignInOnce(ADLogin));
 
         public ICommand CancelCommand => new RelayCommand<object>(x => Cancel());
 
@@ -112,10 +116,12 @@ namespace Bradenix.ViewModels
             _restService = restService;
             _connectionService = connectionService;
             _azureADAuthenticationService = azureADAuthenticationService;
+            _restService.UnauthorizedRequest += RestService_UnauthorizedRequest;
         }
 
         public void Logout()
         {
+            _isSignedIn = false;
             _restService.Logout();
             _azureADAuthenticationService.ForgetLastUser();
             LoggedOut?.Invoke(this, EventArgs.Empty);
@@ -134,7 +140,49 @@ namespace Bradenix.ViewModels
             HandleLoginResult(loginModel, new LoginResultModel(LoginResult.Success, null));
         }
 
-        private async void Login()
+        /// <summary>
+        /// A sign-in started while another is under way does nothing, so that only one session
+        /// key reaches the REST service's header.
+        /// </summary>
+        private async void SignInOnce(Func<Task> signIn)
+        {
+            if (_isLoginUnderWay)
+            {
+                return;
+            }
+            _isLoginUnderWay = true;
+            try
+            {
+                await signIn();
+            }
+            finally
+            {
+                _isLoginUnderWay = false;
+            }
+        }
+
+        private void DropSessionKeyOnChange(bool changed)
+        {
+            if (changed)
+            {
+                SessionKey = null;
+            }
+        }
+
+        /// <summary>
+        /// A request refused while a user is signed in and connected means that the server dropped
+        /// the session: it is renewed as after a tracking failure. The refusals that a sign-in or
+        /// sign-out meets, and those of the renewal itself, start nothing.
+        /// </summary>
+        private void RestService_UnauthorizedRequest(object sender, EventArgs e)
+        {
+            if (_isSignedIn && !_connectionService.HasUnresolvedConnectionErrors)
+            {
+                _connectionService.HandleExternalConnectionResult(ConnectionResultCode.NetworkError);
+            }
+        }
+
+        private async Task Login()
         {
             var loginModel = CreateLoginModel(AuthenticationProviderType.Password);
             SetConfiguration(loginModel);
@@ -145,7 +193,7 @@ namespace Bradenix.ViewModels
             HandleLoginResult(loginModel, result);
         }
 
-        private async void ADLogin()
+        private async Task ADLogin()
         {
             var loginModel = CreateLoginModel(AuthenticationProviderType.AzureAD);
             SetConfiguration(loginModel);
@@ -219,6 +267,7 @@ namespace Bradenix.ViewModels
                 case LoginResult.Success:
                     TwoFactorCode = null;
                     _passwordChangeLogin = null;
+                    _isSignedIn = true;
                     SessionKey = loginModel.SessionKey = _restService.ActiveSessionKey;
                     LoggedIn?.Invoke(this, loginModel);
                     _connectionService.AuthenticationProviderType = loginModel.AuthenticationProviderType;
@@ -237,6 +286,9 @@ namespace Bradenix.ViewModels
                     Cancel();
                     break;
                 case LoginResult.TwoFactorRequired:
+                    // The server refused the saved session, so the code goes with a new sign-in.
+                    SessionKey = null;
+                    break;
                 case LoginResult.NetworkError:
                     break;
                 default:

@@ -77,6 +77,32 @@ namespace Bradenix.Tests
         }
 
         [Fact]
+        public async Task ARefusedRequestRenewsTheSessionWhileSignedInButNotAtSignOut()
+        {
+            var restService = new RestService(_backend.Configuration);
+            var connection = new ConnectionService(restService, null);
+            var login = new LoginViewModel(restService, connection, new AzureADAuthenticationService(_backend.Configuration)) { FullUserName = "bob" };
+            // The sign-in commands need WPF: a refused sign-in leaves a client without a session,
+            // which the sign-in screen then takes over as after a password change.
+            Assert.Equal(LoginResult.Unauthorized, (await restService.LoginAsync("bob", "wrong".ToSecureString())).LoginResult);
+            login.FinalizePasswordChange("bob-pass".ToSecureString(), (await _backend.SignIn("bob", "bob-pass")).ActiveSessionKey);
+            var published = new ConcurrentQueue<ConnectionChangeResult>();
+            connection.ConnectionStatusChanged += (sender, result) => published.Enqueue(result);
+            _backend.CloseSession(restService.ActiveSessionKey);
+
+            // The next alert poll is refused, and the client signs in again by itself.
+            Assert.Empty(await new AlertService(restService).Load(DateTime.UtcNow));
+            Assert.True(BackendFixture.WaitUntil(() => published.Any(result => result.Status == ConnectionStatus.Connected)));
+            Assert.Equal(System.Net.HttpStatusCode.OK, _backend.UserStatus(restService.ActiveSessionKey));
+
+            // A sign-out that the server refuses starts no retry.
+            _backend.CloseSession(restService.ActiveSessionKey);
+            login.Logout();
+            Assert.True(BackendFixture.WaitUntil(() => restService.ActiveSessionKey == null));
+            Assert.Null(connection.NextRetryUtc);
+        }
+
+        [Fact]
         public void SecondInstanceIsRefusedAndBringsTheFirstForward()
         {
             var first = new InstanceGuard();

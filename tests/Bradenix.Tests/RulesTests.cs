@@ -2,6 +2,7 @@ using Xunit;
 using Bradenix.Models;
 using Bradenix.Properties;
 using Bradenix.Services;
+using Bradenix.Util;
 using Bradenix.ViewModels;
 
 namespace Bradenix.Tests
@@ -46,6 +47,23 @@ namespace Bradenix.Tests
             Assert.Equal(endpoint ?? "bradenix", configuration.CurrentOrDefaultEndpoint);
             Assert.Equal(backendUrl, configuration.BackendUrl);
             Assert.Equal(userName, loginModel.UserName);
+        }
+
+        [Fact]
+        public void ASavedSessionKeyIsKeptOnlyForTheNameAndPasswordItWasSavedWith()
+        {
+            var login = new LoginViewModel(new RestService(_backend.Configuration), null, null)
+            {
+                FullUserName = "local/alice", Password = "alice-pass".ToSecureString(), SessionKey = "saved"
+            };
+
+            login.FullUserName = "local/alice";
+            Assert.Equal("saved", login.SessionKey);
+            login.FullUserName = "local/bob";
+            Assert.Null(login.SessionKey);
+            login.SessionKey = "saved";
+            login.Password = "wrong".ToSecureString();
+            Assert.Null(login.SessionKey);
         }
 
         [Theory]
