@@ -48,10 +48,12 @@ namespace Bradenix.UsbDevice
                     if (!SetupDiGetDeviceInstanceId(deviceInfoSet, ref spDeviceInterfaceData, pDeviceInstanceId, deviceInstanceId.Length, ref sizeReqired))
                     {
                         Logger.Warn($"Failed to get device instance id. Device index: {i}");
+                        Marshal.FreeHGlobal(pDeviceInstanceId);
                     }
                     else
                     {
                         deviceInstanceId = Marshal.PtrToStringAnsi(pDeviceInstanceId);
+                        Marshal.FreeHGlobal(pDeviceInstanceId);
                         // Contains is a case-sensitive ordinal match, and the first matching
                         // device wins.
                         if (deviceInstanceId != null && deviceInstanceId.Contains(deviceSearchPattern))

@@ -27,6 +27,12 @@ namespace Bradenix.UsbDevice
         private readonly object _lock = new object();
         private CancellationTokenSource _stop;
         private SafeFileHandle _handle;
+        /// <summary>
+        /// What the poll thread last reported: null before its first pass, true while the device
+        /// is open, false while it is not, with _deviceExists telling whether it is present.
+        /// </summary>
+        private bool? _connected;
+        private bool _deviceExists;
 
         /// <summary>
         /// Raised when the device has been found and opened.
@@ -52,7 +58,8 @@ namespace Bradenix.UsbDevice
         }
 
         /// <summary>
-        /// Starts looking for the device and polling it. Does nothing when already started.
+        /// Starts looking for the device and polling it. When already started, reports again what
+        /// it knows, as a first start does.
         /// </summary>
         public void Start()
         {
@@ -60,9 +67,18 @@ namespace Bradenix.UsbDevice
             {
                 if (_stop != null)
                 {
+                    if (_connected == true)
+                    {
+                        DeviceConnected?.Invoke(this, EventArgs.Empty);
+                    }
+                    else if (_connected == false)
+                    {
+                        DeviceConnectionLost?.Invoke(this, _deviceExists);
+                    }
                     return;
                 }
                 Logger.Info("Starting panic button device service.");
+                _connected = null;
                 _stop = new CancellationTokenSource();
                 new Thread(Poll) { IsBackground = true, Name = "PanicButtonDevice" }.Start(_stop.Token);
             }
@@ -93,7 +109,6 @@ namespace Bradenix.UsbDevice
             var stop = (CancellationToken)token;
             var report = new byte[ReportLength];
             SafeFileHandle handle = null;
-            bool? connected = null;
             var deviceState = PanicButtonDeviceState.None;
 
             while (!stop.IsCancellationRequested)
@@ -107,15 +122,16 @@ namespace Bradenix.UsbDevice
                         if (handle != null)
                         {
                             Logger.Info("Panic button device connected.");
-                            connected = true;
+                            _connected = true;
                             deviceState = PanicButtonDeviceState.None;
                             DeviceConnected?.Invoke(this, EventArgs.Empty);
                         }
-                        else if (connected != false)
+                        else if (_connected != false)
                         {
                             Logger.Info($"Panic button device not available. Device found: {path != null}");
-                            connected = false;
-                            DeviceConnectionLost?.Invoke(this, path != null);
+                            _deviceExists = path != null;
+                            _connected = false;
+                            DeviceConnectionLost?.Invoke(this, _deviceExists);
                         }
                     }
                     else if (Kernel32.WriteFile(handle, StatusRequest, ReportLength, out _, IntPtr.Zero)
@@ -133,8 +149,9 @@ namespace Bradenix.UsbDevice
                         Logger.Info($"Panic button device connection lost. Error: {Marshal.GetLastWin32Error()}");
                         Close(handle);
                         handle = null;
-                        connected = false;
-                        DeviceConnectionLost?.Invoke(this, DeviceDiscovery.FindDevicePath(_deviceSearchPattern) != null);
+                        _deviceExists = DeviceDiscovery.FindDevicePath(_deviceSearchPattern) != null;
+                        _connected = false;
+                        DeviceConnectionLost?.Invoke(this, _deviceExists);
                     }
                 }
                 catch (Exception ex)

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -69,6 +70,23 @@ namespace Bradenix.Tests
             buttons.ReplaceVisibleButtonAt(-1, user.panic_buttons[0]);
             Assert.Equal(new long[] { 2, 1 }, buttons.GetVisiblePanicButtonIds());
             Assert.Equal(2, changes);
+        }
+
+        [Fact]
+        public void StartingARunningDeviceServiceReportsTheDeviceStateAgain()
+        {
+            var service = new PanicButtonDeviceService("VID_1D34&PID_000D");
+            var reports = new ConcurrentQueue<bool>();
+            service.DeviceConnectionLost += (sender, deviceExists) => reports.Enqueue(deviceExists);
+
+            // StatusViewModel.Enable starts it again on every reconnect; no device is found here.
+            service.Start();
+            Assert.True(BackendFixture.WaitUntil(() => reports.Count == 1));
+            service.Start();
+            Assert.True(BackendFixture.WaitUntil(() => reports.Count == 2));
+            service.Stop();
+
+            Assert.Equal(new[] { false, false }, reports);
         }
 
         [Fact]
