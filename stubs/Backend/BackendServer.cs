@@ -210,7 +210,11 @@ namespace Bradenix.Backend
                     return new { status = 3, two_factor_request_id = requestId };
                 }
 
-                if (!_twoFactorRequests.TryGetValue(requestId, out var issued) || issued.Item1 != user || issued.Item2 != (string)body["two_factor_code"])
+                if (!_twoFactorRequests.TryGetValue(requestId, out var issued))
+                {
+                    return Error("verificationrequestnotfound");
+                }
+                if (issued.Item1 != user || issued.Item2 != (string)body["two_factor_code"])
                 {
                     return Error("invalid_code");
                 }
@@ -232,8 +236,12 @@ namespace Bradenix.Backend
             {
                 return Error("identicaloldpassword");
             }
+            // The rules that the client states: the length, a lower-case and an upper-case letter,
+            // and a digit, or as many non-letters as the minimum when it is above 1.
+            var nonLetters = _data.minimum_password_non_alphabetical_characters;
             if (password.Length < _data.minimum_password_length
-                || password.Count(c => !char.IsLetter(c)) < _data.minimum_password_non_alphabetical_characters)
+                || !password.Any(char.IsLower) || !password.Any(char.IsUpper)
+                || (nonLetters > 1 ? password.Count(c => !char.IsLetter(c)) < nonLetters : !password.Any(char.IsDigit)))
             {
                 return Error("passwordtooshort");
             }

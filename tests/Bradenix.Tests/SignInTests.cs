@@ -101,7 +101,7 @@ namespace Bradenix.Tests
             Submit(viewModel, "short-1");
             Assert.Equal(Resources.PasswordChange_TooWeakPassword, viewModel.ErrorMessage);
             Assert.True(viewModel.IsRequirementsHighlighted);
-            Submit(viewModel, "new-dave-1");
+            Submit(viewModel, "New-dave-1");
 
             Assert.NotNull(completed);
             Assert.Null(viewModel.ErrorMessage);
