@@ -40,7 +40,7 @@ namespace Bradenix
         {
             base.OnMouseDown(e);
             // Any click on the window stops the alarm sound but leaves the window open.
-            _alertViewModel.StopAlarmSound();
+            _alertViewModel?.StopAlarmSound();
         }
 
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)

@@ -158,7 +158,7 @@ namespace Bradenix.Models
 
         public string physical_button;
         public string color;
-        public string company;
+        public Company company;
         public Template template;
         public long id;
         public string name;

@@ -30,7 +30,7 @@ namespace Bradenix.Services
 		/// Directory sign-in with an access token instead of a password.
 		/// </summary>
 		Task<LoginResultModel> LoginAsync(string accessToken);
-		void Logout();
+		Task Logout();
 
 		/// <summary>
 		/// Stores the credentials and session key that later reconnects use.

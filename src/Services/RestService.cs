@@ -49,12 +49,13 @@ namespace Bradenix.Services
         public string ActiveSessionKey
         {
             get { return _activeSessionKey; }
-            // The key is added to the default headers of the current client, so every later
-            // request on that client sends it. While _httpClient is still null, only the field is
-            // set.
+            // The key replaces any earlier one in the default headers of the current client, so
+            // every later request on that client sends it. While _httpClient is still null, only
+            // the field is set.
             private set
             {
                 _activeSessionKey = value;
+                _httpClient?.DefaultRequestHeaders.Remove("Bradenix-Session-Key");
                 _httpClient?.DefaultRequestHeaders.Add("Bradenix-Session-Key", value);
             }
         }
@@ -155,12 +156,18 @@ namespace Bradenix.Services
         }
         /// <summary>
         /// The server logout uses the current session header, so it must finish before
-        /// ResetHttpClient drops it. Credentials are cleared whatever the server answers. Clear()
-        /// empties the same SecureString instance that the caller passed in.
+        /// ResetHttpClient drops it. Credentials are cleared whatever the server answers, unless a
+        /// sign-in started meanwhile has put in a client of its own. Clear() empties the same
+        /// SecureString instance that the caller passed in.
         /// </summary>
-        public async void Logout()
+        public async Task Logout()
         {
-            var logoutSuccess = await TryLogoutAsync();
+            var httpClient = _httpClient;
+            var logoutSuccess = httpClient != null && await TryLogoutAsync();
+            if (httpClient != _httpClient)
+            {
+                return;
+            }
             _activeUserName = null;
             _activeUserPassword?.Clear();
             _activeUserPassword = null;

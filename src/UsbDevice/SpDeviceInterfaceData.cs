@@ -27,9 +27,10 @@ namespace Bradenix.UsbDevice
 		public int Flags;
 
 		/// <summary>
-		/// Reserved for the system. The field stays so the sequential layout matches the native
-		/// structure; set cbSize to the marshaled size before any SetupApi call.
+		/// Reserved for the system, a ULONG_PTR. The field stays so the sequential layout matches the
+		/// native structure in a 32-bit and a 64-bit process; set cbSize to the marshaled size before
+		/// any SetupApi call.
 		/// </summary>
-		public int Reserved;
+		public IntPtr Reserved;
 	}
 }

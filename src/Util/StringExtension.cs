@@ -2,6 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace Bradenix.Util
 {
@@ -38,6 +40,38 @@ namespace Bradenix.Util
             finally
             {
                 Marshal.ZeroFreeGlobalAllocUnicode(pointer);
+            }
+        }
+
+        /// <summary>
+        /// Encrypts the text for the current Windows user (DPAPI), as Base64, so that it is not
+        /// saved in plain text. Null and empty secure strings both give an empty string.
+        /// </summary>
+        public static string ToProtectedString(this SecureString value)
+        {
+            var text = value.ToInsecureString();
+            return text.Length == 0 ? text : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.CurrentUser));
+        }
+
+        /// <summary>
+        /// Decrypts what ToProtectedString gave. Null and empty text both give an empty
+        /// SecureString; other text that it did not give, such as a password that an earlier
+        /// version saved in plain text, is taken as it is.
+        /// </summary>
+        public static SecureString UnprotectToSecureString(this string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return value.ToSecureString();
+            }
+
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser)).ToSecureString();
+            }
+            catch (Exception e) when (e is FormatException || e is CryptographicException)
+            {
+                return value.ToSecureString();
             }
         }
 

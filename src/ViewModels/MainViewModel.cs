@@ -62,7 +62,7 @@ namespace Bradenix.ViewModels
             _loginViewModel.LoginCancelled += _loginViewModel_LoginCancelled;
             _loginViewModel.PasswordChangeRequired += LoginViewModel_PasswordChangeRequired;
             _loginViewModel.FullUserName = Settings.Default.Username;
-            _loginViewModel.Password = Settings.Default.Password.ToSecureString();
+            _loginViewModel.Password = Settings.Default.Password.UnprotectToSecureString();
             _loginViewModel.RememberMe = Settings.Default.RememberMe;
             _loginViewModel.ExternalUserName = Settings.Default.ExternalUserName;
             _loginViewModel.SessionKey = Settings.Default.SessionKey;
@@ -308,7 +308,7 @@ namespace Bradenix.ViewModels
         {
             Settings.Default.RememberMe = loginModel.RememberMe;
             Settings.Default.Username = loginModel.FullUserName;
-            Settings.Default.Password = loginModel.Password.ToInsecureString();
+            Settings.Default.Password = loginModel.Password.ToProtectedString();
             Settings.Default.AuthenticationProviderType =  loginModel.AuthenticationProviderType.ToString();
             Settings.Default.ExternalUserName = loginModel.ExternalUserName;
             Settings.Default.SessionKey = loginModel.SessionKey;

@@ -175,6 +175,10 @@ namespace Bradenix.ViewModels
 
         private void UpdateButtonIndex(Collection<PanicButtonMenuItemViewModel> items)
         {
+            if (items == null)
+            {
+                return;
+            }
             foreach (var menuItem in items)
             {
                 menuItem.ButtonIndex = ButtonIndex;

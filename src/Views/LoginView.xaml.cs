@@ -84,7 +84,7 @@ namespace Bradenix.Views
                 dynamic viewModel = this.DataContext;
                 // Show the placeholder when the box is empty but the view model still holds a
                 // password.
-                if (((SecureString)viewModel.Password).Length > 0)
+                if (((SecureString)viewModel.Password)?.Length > 0)
                 {
                     PasswordFiller.Visibility = Visibility.Visible;
                 }

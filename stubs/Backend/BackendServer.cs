@@ -264,7 +264,7 @@ namespace Bradenix.Backend
                 is_staff = false,
                 message_sender = true,
                 profile = new { status = "present", chat_notification_mode = "all", company = _data.company },
-                panic_buttons = _data.panic_buttons.Select(b => new { b.id, b.name, b.color, b.physical_button, b.template })
+                panic_buttons = _data.panic_buttons.Select(b => new { b.id, b.name, b.color, b.physical_button, b.template, _data.company })
             };
         }
 

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
@@ -70,6 +73,11 @@ namespace Bradenix.Tests
             buttons.ReplaceVisibleButtonAt(-1, user.panic_buttons[0]);
             Assert.Equal(new long[] { 2, 1 }, buttons.GetVisiblePanicButtonIds());
             Assert.Equal(2, changes);
+
+            // Buttons made without a context menu, as the status screen's design data.
+            var designButtons = new PanicButtonsViewModel(new ObservableCollection<PanicButtonViewModel> { new PanicButtonViewModel(), new PanicButtonViewModel() });
+            designButtons.RemoveVisibleButtonAt(0);
+            Assert.Single(designButtons.VisibleButtons);
         }
 
         [Fact]
@@ -87,6 +95,8 @@ namespace Bradenix.Tests
             service.Stop();
 
             Assert.Equal(new[] { false, false }, reports);
+            // The size that setupapi checks in cbSize: SP_DEVINFO_DATA ends in a pointer-sized field.
+            Assert.Equal(IntPtr.Size == 8 ? 32 : 28, Marshal.SizeOf(typeof(SpDeviceInterfaceData)));
         }
 
         [Fact]

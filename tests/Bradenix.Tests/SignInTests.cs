@@ -118,15 +118,21 @@ namespace Bradenix.Tests
             Assert.Equal(completed.SessionKey, loggedIn.SessionKey);
             Assert.Equal(ConnectionStatus.Connected, connected.Status);
             Assert.Equal(AuthenticationProviderType.Password, connection.AuthenticationProviderType);
+
+            // A session taken over later replaces the key that the client carries.
+            login.FinalizePasswordChange(completed.NewPassword.ToSecureString(), (await _backend.SignIn("dave", "New-dave-1")).ActiveSessionKey);
+            Assert.True((await restService.HttpGet(ApiUrls.USER)).IsSuccessStatusCode);
         }
 
         [Fact]
         public async Task SignOutEndsTheSessionOnTheServer()
         {
+            // A sign-out before any sign-in has no session to end.
+            await new RestService(_backend.Configuration).Logout();
             var restService = await _backend.SignIn("alice", "alice-pass");
             var sessionKey = restService.ActiveSessionKey;
 
-            restService.Logout();
+            await restService.Logout();
 
             Assert.True(BackendFixture.WaitUntil(() => _backend.UserStatus(sessionKey) == HttpStatusCode.Unauthorized));
         }
