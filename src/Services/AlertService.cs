@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Bradenix.Models;
+using Bradenix.Util;
 
 namespace Bradenix.Services
 {
@@ -13,7 +14,6 @@ namespace Bradenix.Services
     public class AlertService : IAlertService
     {
         private readonly IRestService _restService;
-        private const string API_URL = "api/action";
 
         public AlertService(IRestService restService)
         {
@@ -59,12 +59,12 @@ namespace Bradenix.Services
                 throw new ArgumentNullException("alertResponse");
             }
 
-            return await _restService.HttpPostAndDeserialize<AlertReplyModel, ResponseModel>(API_URL, alertResponse);
+            return await _restService.HttpPostAndDeserialize<AlertReplyModel, ResponseModel>(ApiUrls.ACTION, alertResponse);
         }
 
         private async Task<IEnumerable<MessageModel>> Load(GetMessagesRequestModel getMessagesRequestModel)
         {
-            var response = await _restService.HttpPostAndDeserialize<GetMessagesRequestModel, GetMessagesResponseModel>(API_URL, getMessagesRequestModel);
+            var response = await _restService.HttpPostAndDeserialize<GetMessagesRequestModel, GetMessagesResponseModel>(ApiUrls.ACTION, getMessagesRequestModel);
 
             // A null response or message list becomes an empty collection, so callers can
             // enumerate the result without null checks.
@@ -78,7 +78,7 @@ namespace Bradenix.Services
 
         public async Task<int> SendSos(SendPanicButtonRequestModel request)
         {
-            var response = await _restService.HttpPostAndDeserialize<SendPanicButtonRequestModel, SendPanicButtonResponseModel>(API_URL, request);
+            var response = await _restService.HttpPostAndDeserialize<SendPanicButtonRequestModel, SendPanicButtonResponseModel>(ApiUrls.ACTION, request);
             return response.Id;
         }
     }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
+using Bradenix.Util;
 using Logger = NLog.Logger;
 using LogManager = NLog.LogManager;
 
@@ -11,8 +12,6 @@ namespace Bradenix.Services
     public class AttachmentService : IAttachmentService
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-
-        private const string ApiUrl = "api/download/{0}";
 
         private readonly IRestService _restService;
 
@@ -27,7 +26,7 @@ namespace Bradenix.Services
         /// </summary>
         public async Task<BitmapImage> LoadAttachmentImage(int attachmentId)
         {
-            var response = await _restService.HttpGet(string.Format(ApiUrl, attachmentId));
+            var response = await _restService.HttpGet(string.Format(ApiUrls.ATTACHMENT_DOWNLOAD, attachmentId));
 
             if (!response.IsSuccessStatusCode)
             {

@@ -316,7 +316,7 @@ namespace Bradenix.Services
             // reaches the caller.
             try
             {
-                var response = await HttpPostAndDeserialize<CreateSessionRequestModel, CreateSessionResponseModel>("api/action2", sessionRequest);
+                var response = await HttpPostAndDeserialize<CreateSessionRequestModel, CreateSessionResponseModel>(ApiUrls.ACTION2, sessionRequest);
 
                 if (response == null)
                 {
@@ -468,7 +468,7 @@ namespace Bradenix.Services
             {
                 // api/user serves as a probe: success means the current session key is still
                 // accepted.
-                var response = await HttpGet("api/user");
+                var response = await HttpGet(ApiUrls.USER);
                 if (response.IsSuccessStatusCode)
                 {
                     Logger.Debug("Reconnect attempt succeeded with existing session.");
@@ -520,7 +520,7 @@ namespace Bradenix.Services
 
             try
             {
-                var response = await HttpPostAndDeserialize<CloseUserSessionRequestModel, ResponseModel>("api/action", request);
+                var response = await HttpPostAndDeserialize<CloseUserSessionRequestModel, ResponseModel>(ApiUrls.ACTION, request);
 
                 if (response == null)
                 {

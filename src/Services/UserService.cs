@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Bradenix.Models;
+using Bradenix.Util;
 
 namespace Bradenix.Services
 {
@@ -25,7 +26,7 @@ namespace Bradenix.Services
                 return _userModel;
             }
 
-            var userModel = await _restService.HttpGetAndDeserialize<UserModel>("api/user");
+            var userModel = await _restService.HttpGetAndDeserialize<UserModel>(ApiUrls.USER);
             _userModel = userModel;
             return userModel;
         }

@@ -29,8 +29,7 @@ namespace Bradenix.UsbDevice
                 HidD_GetHidGuid(ref hidGuid);
 
                 // Find devices of sent type then return sent devices, the present devices.
-                // DIGCF_DEVICEINTERFACE (0x10) | DIGCF_PRESENT (0x02)
-                deviceInfoSet = SetupDiGetClassDevs(ref hidGuid, IntPtr.Zero, IntPtr.Zero, 0x10 | 0x02);
+                deviceInfoSet = SetupDiGetClassDevs(ref hidGuid, IntPtr.Zero, IntPtr.Zero, DeviceConstants.DigcfDeviceinterface | DeviceConstants.DigcfPresent);
 
                 spDeviceInterfaceData.cbSize = Marshal.SizeOf(spDeviceInterfaceData);
 
