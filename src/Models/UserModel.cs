@@ -525,8 +525,8 @@ namespace Bradenix.Models
         /// </summary>
         static string GetPrefix(string value)
         {
-            int throwAwayIndex = GetEndpointSeparatorIndex(value);
-            return throwAwayIndex < 0 ? string.Empty : value.Substring(0, throwAwayIndex);
+            int separatorIndex = GetEndpointSeparatorIndex(value);
+            return separatorIndex < 0 ? string.Empty : value.Substring(0, separatorIndex);
         }
 
         static bool HasPrefix(string value)
@@ -539,9 +539,9 @@ namespace Bradenix.Models
         /// </summary>
         static string GetSuffix(string value)
         {
-            int itemIndex = GetEndpointSeparatorIndex(value);
-            if (itemIndex < 0) return string.Empty;
-            return value.Length <= itemIndex + 1 ? string.Empty : value.Substring(itemIndex + 1);
+            int separatorIndex = GetEndpointSeparatorIndex(value);
+            if (separatorIndex < 0) return string.Empty;
+            return value.Length <= separatorIndex + 1 ? string.Empty : value.Substring(separatorIndex + 1);
         }
 
         static bool HasSuffix(string value)

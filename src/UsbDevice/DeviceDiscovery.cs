@@ -38,13 +38,13 @@ namespace Bradenix.UsbDevice
                 int i = 0;
                 while (SetupDiEnumDeviceInfo(deviceInfoSet, i, ref spDeviceInterfaceData))
                 {
-                    int sizeReqired = 0;
+                    int sizeRequired = 0;
                     // The 259-character placeholder string only sets the size of the unmanaged
                     // buffer passed to the call.
                     string deviceInstanceId = new string('0', 259);
                     IntPtr pDeviceInstanceId = Marshal.StringToHGlobalAuto(deviceInstanceId);
 
-                    if (!SetupDiGetDeviceInstanceId(deviceInfoSet, ref spDeviceInterfaceData, pDeviceInstanceId, deviceInstanceId.Length, ref sizeReqired))
+                    if (!SetupDiGetDeviceInstanceId(deviceInfoSet, ref spDeviceInterfaceData, pDeviceInstanceId, deviceInstanceId.Length, ref sizeRequired))
                     {
                         Logger.Warn($"Failed to get device instance id. Device index: {i}");
                         Marshal.FreeHGlobal(pDeviceInstanceId);

@@ -59,7 +59,7 @@ namespace Bradenix.ViewModels
             _loginViewModel = new LoginViewModel(restService, connectionService, azureADAuthenticationService);
             _loginViewModel.LoggedIn += LoginViewModel_LoggedIn;
             _loginViewModel.LoggedOut += LoginViewModel_LoggedOut;
-            _loginViewModel.LoginCancelled += _loginViewModel_LoginCancelled;
+            _loginViewModel.LoginCancelled += LoginViewModel_LoginCancelled;
             _loginViewModel.PasswordChangeRequired += LoginViewModel_PasswordChangeRequired;
             _loginViewModel.FullUserName = Settings.Default.Username;
             _loginViewModel.Password = Settings.Default.Password.UnprotectToSecureString();
@@ -336,7 +336,7 @@ namespace Bradenix.ViewModels
             OnLoginStatusChanged(false);
         }
 
-        private void _loginViewModel_LoginCancelled(object sender, EventArgs e)
+        private void LoginViewModel_LoginCancelled(object sender, EventArgs e)
         {
             // User clicked cancel on the login screen. Forget the login provider information 
             // so the types of login are always visible. 

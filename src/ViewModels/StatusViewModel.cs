@@ -50,7 +50,7 @@ namespace Bradenix.ViewModels
         private Timer _panicButtonRefreshTimer;
         private readonly DispatcherTimer _updatePollingTimer;
         private ViewModelBase _connectionServiceContent;
-        private ICommand _command;
+        private ICommand _sendSosCommand;
         private string _deviceConnectionStatusText;
         private string _statusText;
         private bool _canSendSos;
@@ -142,7 +142,7 @@ namespace Bradenix.ViewModels
             {
                 // Cached so every PanicButtonsViewModel built by RefreshPanicButtons receives the
                 // same command instance.
-                return _command ?? (_command =
+                return _sendSosCommand ?? (_sendSosCommand =
                            new RelayCommand<PanicButton>(SendSos)
                        );
             }
@@ -225,8 +225,8 @@ namespace Bradenix.ViewModels
                     return;
                 }
             }
-            string alarmLevel = panicButton.name;
-            StatusText = string.Format(Resources.Status_SendingMessage, alarmLevel);
+            string buttonName = panicButton.name;
+            StatusText = string.Format(Resources.Status_SendingMessage, buttonName);
 
             // Remains 0 when SendSos throws. Only a positive value is reported as success.
             int result = 0;
@@ -234,13 +234,13 @@ namespace Bradenix.ViewModels
 
             try
             {
-                Logger.Info($"Sending panic button alarm. Level: {alarmLevel}; TemplateId: {templateId}");
+                Logger.Info($"Sending panic button alarm. Button: {buttonName}; TemplateId: {templateId}");
 
                 result = await _alertService.SendSos(new SendPanicButtonRequestModel(templateId));
             }
             catch (Exception ex)
             {
-                Logger.Warn($"Panic button alarm sending failed. Level: {alarmLevel}; TemplateId: {templateId}; Reason: {ex.Message}");
+                Logger.Warn($"Panic button alarm sending failed. Button: {buttonName}; TemplateId: {templateId}; Reason: {ex.Message}");
                 Logger.Debug(ex, "Panic button alarm send exception.");
             }
             finally
@@ -248,8 +248,8 @@ namespace Bradenix.ViewModels
                 // Both outcomes are reported here, and sending is always re-enabled, including
                 // after an exception.
                 StatusText = result > 0
-                    ? string.Format(Resources.Status_MessageSendingOk, alarmLevel, DateTime.Now)
-                    : string.Format(Resources.Status_MessageSendingFailed, alarmLevel);
+                    ? string.Format(Resources.Status_MessageSendingOk, buttonName, DateTime.Now)
+                    : string.Format(Resources.Status_MessageSendingFailed, buttonName);
 
                 Logger.Info($"Panic button alarm sending finished. Result: {result}");
 

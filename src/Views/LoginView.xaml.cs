@@ -99,12 +99,12 @@ namespace Bradenix.Views
             }
 
             dynamic viewModel = this.DataContext;
-            var passwordLen = viewModel.Password;
+            var password = viewModel.Password;
             if (this.DataContext != null &&
-                passwordLen != null)
+                password != null)
             {
                 // A new view model may already hold a password while the box starts empty.
-                if (((SecureString)passwordLen).Length > 0)
+                if (((SecureString)password).Length > 0)
                 {
                     PasswordFiller.Visibility = Visibility.Visible;
                 }
