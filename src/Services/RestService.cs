@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using NLog;
 using Bradenix.Models;
 using Bradenix.Util;
-using StringExtension = Bradenix.Util.StringExtension;
 
 namespace Bradenix.Services
 {
@@ -110,8 +109,7 @@ namespace Bradenix.Services
 
             var responseData = await response.Content.ReadAsStringAsync();
             // Parsing runs in its own task instead of on the awaiting thread.
-            var data = await Task.Factory.StartNew(() => JsonConvert.DeserializeObject<T>(responseData));
-            return data;
+            return await Task.Factory.StartNew(() => JsonConvert.DeserializeObject<T>(responseData));
         }
 
         public async Task<HttpResponseMessage> HttpPost<T>(string path, T data, Dictionary<string, string> getParams = null)
@@ -379,7 +377,7 @@ namespace Bradenix.Services
                 Logger.Debug(e, "Login exception.");
                 return new LoginResultModel(DataTypes.LoginResult.NetworkError, null);
             }
-            catch (Exception e) when (e is HttpRequestException)
+            catch (HttpRequestException e)
             {
                 Logger.Warn("Login failed. Reason: " + e.Message);
                 Logger.Debug(e, "Login exception.");
@@ -497,7 +495,7 @@ namespace Bradenix.Services
                 Logger.Debug(e, "Login exception.");
                 return new LoginResultModel(DataTypes.LoginResult.NetworkError, null);
             }
-            catch (Exception e) when (e is HttpRequestException)
+            catch (HttpRequestException e)
             {
                 Logger.Warn("Reconnect attempt failed. Reason: " + e.Message);
                 Logger.Debug(e, "Reconnect exception.");
@@ -537,7 +535,7 @@ namespace Bradenix.Services
                 Logger.Warn("Logout failed. Reason: " + e.Message);
                 Logger.Debug(e, "Logout exception.");
             }
-            catch (Exception e) when (e is HttpRequestException)
+            catch (HttpRequestException e)
             {
                 Logger.Warn("Logout failed. Reason: " + e.Message);
                 Logger.Debug(e, "Logout exception.");

@@ -385,9 +385,7 @@ namespace Bradenix.ViewModels
         {
             if (alertViewModel.Message.Attachments != null && alertViewModel.Message.Attachments.Count > 0)
             {
-                var imageTask = _attachmentService.LoadAttachmentImage(alertViewModel.Message.Attachments[0].id);
-                var image = imageTask.Result;
-                alertViewModel.Image = image;
+                alertViewModel.Image = _attachmentService.LoadAttachmentImage(alertViewModel.Message.Attachments[0].id).Result;
             }
 
             OnAlertReceived(alertViewModel);

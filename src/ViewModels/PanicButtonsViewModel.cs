@@ -90,7 +90,7 @@ namespace Bradenix.ViewModels
         {
             if (index >= VisibleButtons.Count || index < 0)
             {
-                LogManager.GetCurrentClassLogger().Warn("Index out of bounds when trying to replace a button!");
+                Logger.Warn("Index out of bounds when trying to replace a button!");
                 return;
             }
             var newButtonViewModel = CreateViewModelFor(newButton);
@@ -104,7 +104,7 @@ namespace Bradenix.ViewModels
         {
             if (index >= VisibleButtons.Count || index < 0)
             {
-                LogManager.GetCurrentClassLogger().Warn("Index out of bounds when trying to remove a button!");
+                Logger.Warn("Index out of bounds when trying to remove a button!");
                 return;
             }
             VisibleButtons.RemoveAt(index);
