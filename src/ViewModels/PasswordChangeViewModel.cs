@@ -30,14 +30,14 @@ namespace Bradenix.ViewModels
         /// </summary>
         private const string DefaultLogoResourcePath = "/Assets/Bradenix_tunnus_RGB.png";
 
-        /// <summary>
-        /// _canPerformPasswordChange starts true so the first submit is accepted; it then doubles
-        /// as the busy flag while a request is in flight.
-        /// </summary>
         private readonly IPasswordService _passwordService;
         private PasswordChangeModel _passwordChangeModel;
         private string _newPasswordAgain;
         private string _errorMessage;
+        /// <summary>
+        /// Starts true so the first submit is accepted; it then doubles as the busy flag while a
+        /// request is in flight.
+        /// </summary>
         private bool _canPerformPasswordChange = true;
         private bool _isRequirementsHighlighted;
 

@@ -149,10 +149,10 @@ namespace Bradenix.ViewModels
         }
 
         /// <summary>
-        /// Constructor for main statusviewcontroller.
+        /// Constructor for the main status view model.
         /// </summary>
-        /// <param name="alertTrackerService">Implemented instance of <see cref="AlertTrackerService"/> used by <see cref="ConnectionViewModel"/>.</param>
-        /// <param name="connectionService">Implemented instance of <see cref="ConnectionService"/> used to get the websocket title.</param>
+        /// <param name="alertTrackerService">Implemented instance of <see cref="AlertTrackerService"/> that reports the received alerts.</param>
+        /// <param name="connectionService">Implemented instance of <see cref="ConnectionService"/> that reports connection changes.</param>
         /// <param name="alertService">Service implementation for alert functionality.</param>
         /// <param name="userService">Implementation of service for user profile management.</param>
         /// <param name="usbPanicButtonService">Service implementation for USB panic button device.</param>
@@ -182,7 +182,7 @@ namespace Bradenix.ViewModels
         }
 
         /// <summary>
-        /// Design-time constructor for the StatusViewController.
+        /// Design-time constructor for the status view model.
         /// Creates dummy objects.
         /// </summary>
         public StatusViewModel()
